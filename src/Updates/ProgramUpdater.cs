@@ -65,7 +65,7 @@ public sealed class ProgramUpdater
 			?? throw new InvalidOperationException("This program cannot replace itself.");
 		// The staged file is given the running executable's own file name, so the installer can
 		// put it in place under the same name.
-		string staged = await _installer.Prepare(update, _workFolder, Path.GetFileName(running), progress, cancellation);
+		PreparedUpdate staged = await _installer.Prepare(update, _workFolder, Path.GetFileName(running), progress, cancellation);
 		// Install runs only after Prepare has finished; a failed or cancelled download throws
 		// before the running program is touched.
 		UpdateInstaller.Install(staged, running);

@@ -1,7 +1,26 @@
 using System;
 using System.Collections.Generic;
+using System.Text.Json;
 
 namespace TalneTra.Platform.Updates;
+
+/// <summary>
+/// What the release site publishes: each product's newest release and each data package, by name.
+/// </summary>
+public sealed record ReleaseManifest(
+    IReadOnlyDictionary<string, ProductRelease> Products,
+    IReadOnlyDictionary<string, DataPackage> Data)
+{
+    /// <summary>
+    /// Web defaults read the manifest's camelCase names, as SignedLicense reads its licences.
+    /// </summary>
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    /// <summary>The manifest in the given bytes, which the caller has already checked the signature of.</summary>
+    public static ReleaseManifest Parse(ReadOnlySpan<byte> document) =>
+        JsonSerializer.Deserialize<ReleaseManifest>(document, Json)
+            ?? throw new JsonException("The release manifest is empty.");
+}
 
 /// <summary>One product release: its version, when it came out, the files it is offered as.</summary>
 public sealed record ProductRelease(Version Version, DateTimeOffset Released, IReadOnlyList<ReleaseFile> Files);
