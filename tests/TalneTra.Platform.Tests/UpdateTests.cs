@@ -116,7 +116,7 @@ public class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task TheManifestMustBeSignedBySellerAndReachable()
+    public async Task TheManifestMustBeSignedByTheSellerAndReachable()
     {
         Publish([1, 2, 3], "Example-linux.tar.gz", privateKeyPem: DocumentSignature.CreateKeys().PrivateKeyPem);
         var bad = await Assert.ThrowsAsync<UpdateException>(() => updater.Check());
@@ -128,7 +128,7 @@ public class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task ANewerDataPackageIsDownloadedChecked()
+    public async Task ANewerDataPackageIsDownloadedAndChecked()
     {
         Publish([1, 2, 3], "Example-linux.tar.gz");
 
