@@ -24,6 +24,8 @@ public class UpdateTests : IDisposable
     private readonly TableHandler site = new();
     private readonly HttpClient http;
     private readonly string running;
+    private readonly UpdateChecker checker;
+    private readonly UpdateInstaller installer;
     private readonly ProgramUpdater updater;
 
     public UpdateTests()
@@ -32,8 +34,9 @@ public class UpdateTests : IDisposable
         running = Path.Combine(folder, "Example");
         File.WriteAllText(running, "build 1.0.0");
         File.SetUnixFileMode(running, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        updater = new ProgramUpdater(new UpdateChecker(http, ManifestAddress, Keys.PublicKeyPem), new UpdateInstaller(http),
-            Installed, running, Path.Combine(folder, "work"));
+        checker = new UpdateChecker(http, ManifestAddress, Keys.PublicKeyPem);
+        installer = new UpdateInstaller(http);
+        updater = new ProgramUpdater(checker, installer, Installed, running, Path.Combine(folder, "work"));
     }
 
     public void Dispose() => Directory.Delete(folder, recursive: true);
@@ -108,7 +111,6 @@ public class UpdateTests : IDisposable
     public async Task NothingIsOfferedWhenCurrentWhenNoFileFitsOrWithoutAFlavour()
     {
         Publish([1, 2, 3], "Example-linux.tar.gz");
-        var checker = new UpdateChecker(http, ManifestAddress, Keys.PublicKeyPem);
 
         Assert.Null(await checker.Check(Installed with { Version = new Version(2, 0, 0) }));
         Assert.Null(await checker.Check(Installed with { Os = "windows" }));
@@ -144,7 +146,6 @@ public class UpdateTests : IDisposable
     public async Task DataWhoseSizeOrHashDiffersIsBadArchive()
     {
         Publish([1, 2, 3], "Example-linux.tar.gz");
-        var checker = new UpdateChecker(http, ManifestAddress, Keys.PublicKeyPem);
         var listed = new DataPackage("2026.02", "dictionary-2026.02.zip", Dictionary.Length, Hash(Dictionary));
 
         foreach (var wrong in new[] { listed with { Size = Dictionary.Length + 1 }, listed with { Sha256 = Hash([1]) } })
@@ -170,7 +171,7 @@ public class UpdateTests : IDisposable
     {
         Publish(Archive(".zip", "Example", "build 2.0.0"), "Example-linux.zip");
 
-        var prepared = await new UpdateInstaller(http).Prepare((await updater.Check())!, Path.Combine(folder, "work"), "Example");
+        var prepared = await installer.Prepare((await updater.Check())!, Path.Combine(folder, "work"), "Example");
 
         Assert.Equal("build 2.0.0", File.ReadAllText(prepared.NewExecutable));
     }
