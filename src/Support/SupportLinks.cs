@@ -55,7 +55,7 @@ public sealed record SupportLinks(
                 Replacement(document, "telegram") ?? defaults.Telegram,
                 Replacement(document, "page") ?? defaults.Page);
         }
-        catch (Exception error) when (error is IOException or JsonException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException)
         {
             // An unreadable or malformed file gives all three defaults rather than a partial
             // result.

@@ -75,9 +75,12 @@ public sealed class UpdateChecker
     public async Task<byte[]> DownloadData(DataPackage package, CancellationToken cancellation = default)
     {
         byte[] bytes;
-        // Only network failures become UpdateException here; cancellation propagates unchanged.
+        // Network failures and timeouts become UpdateException here; the caller's cancellation
+        // propagates unchanged.
         try { bytes = await http.GetByteArrayAsync(new Uri(manifest, package.Name), cancellation); }
         catch (HttpRequestException caught) { throw new UpdateException(UpdateError.Network, "The data package cannot be downloaded.", caught); }
+        catch (TaskCanceledException caught) when (!cancellation.IsCancellationRequested)
+                                            { throw new UpdateException(UpdateError.Network, "The update site does not answer.", caught); }
 
         // Size is compared first as a cheap reject; the hex comparison ignores case, so either
         // case of checksum in the manifest matches.

@@ -96,6 +96,10 @@ public sealed class UpdateInstaller
         {
             throw new UpdateException(UpdateError.Network, "The new version cannot be downloaded.", ex);
         }
+        catch (TaskCanceledException ex) when (!cancellation.IsCancellationRequested)
+        {
+            throw new UpdateException(UpdateError.Network, "The update site does not answer.", ex);
+        }
     }
 
     private static bool ExtractFromZip(string archive, string executableName, string target)
