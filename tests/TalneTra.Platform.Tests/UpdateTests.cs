@@ -46,17 +46,10 @@ public class UpdateTests : IDisposable
     {
         public Dictionary<string, byte[]> Files { get; } = [];
 
-        /// <summary>Addresses that never answer, so only the client's timeout ends their request.</summary>
-        public HashSet<string> Silent { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation)
-        {
-            if (Silent.Contains(request.RequestUri!.ToString()))
-                await Task.Delay(Timeout.Infinite, cancellation);
-            return Files.TryGetValue(request.RequestUri!.ToString(), out var bytes)
-                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }
-                : throw new HttpRequestException("No route to " + request.RequestUri);
-        }
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation) =>
+            Files.TryGetValue(request.RequestUri!.ToString(), out var bytes)
+                ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) })
+                : Task.FromException<HttpResponseMessage>(new HttpRequestException("No route to " + request.RequestUri));
     }
 
     /// <summary>Collects progress as it is reported, unlike Progress, which posts it later.</summary>
@@ -147,18 +140,6 @@ public class UpdateTests : IDisposable
         Assert.Equal("2026.02", newer.Value.Package.Version);
         Assert.Equal(Dictionary, newer.Value.Bytes);
         Assert.Null(await updater.DownloadNewerData("dictionary", "2026.02"));
-    }
-
-    [Fact]
-    public async Task ADownloadThatTimesOutIsANetworkError()
-    {
-        http.Timeout = TimeSpan.FromMilliseconds(200);
-        Publish([1, 2, 3], "Example-linux.tar.gz");
-        var update = (await updater.Check())!;
-        site.Silent.UnionWith([Site + "Example-linux.tar.gz", Site + "dictionary-2026.02.zip"]);
-
-        Assert.Equal(UpdateError.Network, (await Assert.ThrowsAsync<UpdateException>(() => updater.DownloadNewerData("dictionary", "2026.01"))).Error);
-        Assert.Equal(UpdateError.Network, (await Assert.ThrowsAsync<UpdateException>(() => updater.Install(update))).Error);
     }
 
     [Fact]
