@@ -47,10 +47,9 @@ public static class LanguagePreference
     {
         // This is needed on a first save, when the settings directory may not exist yet.
         Directory.CreateDirectory(settingsDirectory);
-        // This writes {"language":"ru"} or {"language":"en"}. The key must stay equal to
-        // LanguageKey, which Stored reads.
+        // This writes {"language":"ru"} or {"language":"en"}, under the key that Stored reads.
         string text = System.Text.Json.JsonSerializer.Serialize(
-            new Dictionary<string, string> { ["language"] = Code(language) });
+            new Dictionary<string, string> { [LanguageKey] = Code(language) });
         File.WriteAllText(Path.Combine(settingsDirectory, FileName), text);
     }
 
