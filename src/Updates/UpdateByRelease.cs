@@ -1,11 +1,5 @@
-using System.Collections.Frozen;
-using System.Formats.Tar;
-using System.Net.Http.Json;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using TalneTra.Platform.Signing;
 
 namespace TalneTra.Platform.Updates;
