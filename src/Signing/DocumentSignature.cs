@@ -43,12 +43,12 @@ public static class DocumentSignature
     {
         // Two 32-byte halves. Text that is not Base64, decodes to fewer bytes or would overflow
         // the buffer is rejected before any key is loaded.
-        byte[] sealedBytes = new byte[64];
-        if (!Convert.TryFromBase64String(signature.Trim(), sealedBytes, out int written) || written != sealedBytes.Length)
+        byte[] signatureBytes = new byte[64];
+        if (!Convert.TryFromBase64String(signature.Trim(), signatureBytes, out int written) || written != signatureBytes.Length)
             return false;
         using var key = ECDsa.Create();
         key.ImportFromPem(publicKeyPem);
-        return key.VerifyData(document, sealedBytes,
+        return key.VerifyData(document, signatureBytes,
             HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
     }
 }
